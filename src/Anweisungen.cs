@@ -29,7 +29,7 @@ namespace Zallavo.ProTools.Setup
 
             Protokoll.Info($"── Anweisungen ({wann}) ──");
             melder?.Report(new Meldung(
-                wann == AnweisungsZeitpunkt.VorDemEntpacken
+                wann == AnweisungsZeitpunkt.Vorher
                     ? "Frühere Fassungen werden aufgeräumt …" : "Nacharbeiten werden erledigt …"));
 
             foreach (var anweisung in fuerDiesenSchritt)

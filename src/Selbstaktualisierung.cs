@@ -109,7 +109,7 @@ public static class Selbstaktualisierung
     /// Versionszeichenfolgen wie "2026.0.0.1" oder "2026.0.0+abc123" – der Teil hinter
     /// "+" ist Herkunft (Commit), kein Versionsbestandteil.
     /// </summary>
-    private static Version? Lesen(string? text)
+    internal static Version? Lesen(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
         var sauber = text.Trim();

@@ -207,8 +207,8 @@ public class TitelleisteTeile
     public System.Windows.Controls.RowDefinition Titelzeile { get; set; }
     public System.Windows.Controls.Button Minimieren { get; set; }
     public System.Windows.Controls.Button Maximieren { get; set; }
-    public System.Windows.Controls.Primitives.UniformGrid ZeichenMaximieren { get; set; }
-    public System.Windows.Controls.Primitives.UniformGrid ZeichenWiederherstellen { get; set; }
+    public System.Windows.Shapes.Path ZeichenMaximieren { get; set; }
+    public System.Windows.Shapes.Path ZeichenWiederherstellen { get; set; }
     public System.Windows.Controls.Button Schliessen { get; set; }
     public System.Windows.Controls.Border Fensterrahmen { get; set; }
 

@@ -260,11 +260,11 @@ namespace Zallavo.ProTools.Setup
             // Wurden Module auf der Kommandozeile genannt, erscheinen nur
             // diese – für scripted Setups.
             List<string> gewaehlt = _args.Module;
-            // An empty argument list means no filter. Names are compared ignoring case. A name
+            // An empty argument list or "*" means no filter. Names are compared ignoring case. A name
             // that matches no module simply adds nothing.
             foreach (Modul m in manifest.Module)
             {
-                if (gewaehlt.Count > 0 && !gewaehlt.Any(
+                if (gewaehlt.Count > 0 && !gewaehlt.Contains("*") && !gewaehlt.Any(
                         n => string.Equals(n, m.Name, StringComparison.OrdinalIgnoreCase)))
                 {
                     continue;
