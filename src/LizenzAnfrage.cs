@@ -76,8 +76,8 @@ public static class LizenzAnfrageSender
     public static async Task<LizenzAnfrageErgebnis> Senden(LizenzAnfrage anfrage, IEnumerable<RevitVersion> revits,
                                                            CancellationToken abbruch)
     {
-        var beanstandung = anfrage?.Beanstandung() ?? "Es gibt keine Anfrage.";
-        if (anfrage == null || beanstandung != null) return new LizenzAnfrageErgebnis { Fehler = beanstandung };
+        var beanstandung = anfrage == null ? "Es gibt keine Anfrage." : anfrage.Beanstandung();
+        if (beanstandung != null) return new LizenzAnfrageErgebnis { Fehler = beanstandung };
 
         var inhalt = JsonSerializer.SerializeToNode(anfrage)!.AsObject();
         inhalt["revit"] = RevitErkennung.AlsListe(revits);

@@ -75,6 +75,10 @@ public sealed class VersionsManifest
             return !string.Equals(Version?.Trim(), version?.Trim(), StringComparison.OrdinalIgnoreCase);
         return diese > andere;
     }
+
+    /// <summary>Der Wert mit diesem Namen, ohne Rücksicht auf Groß-/Kleinschreibung; Zahlen und Unbekanntes geben null.</summary>
+    internal static T? NachName<T>(string? text) where T : struct, Enum =>
+        Enum.GetValues<T>().Cast<T?>().FirstOrDefault(w => w.ToString()!.Equals(text?.Trim(), StringComparison.OrdinalIgnoreCase));
 }
 
 /// <summary>Ein Paket je Revit-Jahr: das Archiv, seine Größe, Prüfsumme und die nötige .NET Desktop Runtime (0 = keine).</summary>
@@ -189,7 +193,7 @@ public sealed class ZusatzProgramm
     public string ArtText { get; set; }
 
     public ZusatzArt Art =>
-        Enum.TryParse(ArtText?.Trim(), true, out ZusatzArt art) && Enum.IsDefined(art) ? art : ZusatzArt.Unbekannt;
+        VersionsManifest.NachName<ZusatzArt>(ArtText) ?? ZusatzArt.Unbekannt;
 
     [JsonPropertyName("url")]
     public string Url { get; set; }
@@ -255,11 +259,9 @@ public sealed class Anweisung
     public string Beschreibung { get; set; }
 
     /// <summary>Null, wenn der Zeitpunkt unbekannt ist.</summary>
-    public AnweisungsZeitpunkt? Wann =>
-        Enum.TryParse(WannText?.Trim(), true, out AnweisungsZeitpunkt wann) && Enum.IsDefined(wann) ? wann : null;
+    public AnweisungsZeitpunkt? Wann => VersionsManifest.NachName<AnweisungsZeitpunkt>(WannText);
 
-    public AnweisungsArt Art =>
-        Enum.TryParse(ArtText?.Trim(), true, out AnweisungsArt art) && Enum.IsDefined(art) ? art : AnweisungsArt.Unbekannt;
+    public AnweisungsArt Art => VersionsManifest.NachName<AnweisungsArt>(ArtText) ?? AnweisungsArt.Unbekannt;
 
     /// <summary>Für das Protokoll.</summary>
     public string Anzeige => $"{ArtText} {Pfad}";
