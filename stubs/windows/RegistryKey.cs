@@ -11,7 +11,7 @@ public enum RegistryHive { LocalMachine, CurrentUser }
 
 public enum RegistryView { Default, Registry64, Registry32 }
 
-public enum RegistryValueKind { String, DWord, QWord }
+public enum RegistryValueKind { String, DWord }
 
 public sealed class RegistryKey : IDisposable
 {
@@ -62,7 +62,6 @@ public sealed class RegistryKey : IDisposable
         return eintrag["kind"]?.GetValue<string>() switch
         {
             nameof(RegistryValueKind.DWord) => wert?.GetValue<int>(),
-            nameof(RegistryValueKind.QWord) => wert?.GetValue<long>(),
             _ => wert?.GetValue<string>()
         };
     }
@@ -77,7 +76,6 @@ public sealed class RegistryKey : IDisposable
         JsonNode wert = kind switch
         {
             RegistryValueKind.DWord => JsonValue.Create(Convert.ToInt32(value)),
-            RegistryValueKind.QWord => JsonValue.Create(Convert.ToInt64(value)),
             _ => JsonValue.Create(value.ToString() ?? "")
         };
         var werte = LiesWerte();
