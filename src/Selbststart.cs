@@ -56,7 +56,7 @@ public static class Selbststart
             // A failed start returns 1, the error code, not null, so no in-place run is signalled.
             if (prozess is null) return 1;              // kam nicht zustande → Fehler
             // Without waiting, 0 is returned right after the start.
-            if (!warten) return 0;
+            if (!warten) { prozess.Dispose(); return 0; }
 
             prozess.WaitForExit();
             var kindcode = prozess.ExitCode;

@@ -570,8 +570,9 @@ namespace Zallavo.ProTools.Setup
             }
 
             // The trailing separator is removed first so that GetFileName sees the last folder
-            // name. For "D:\Tools\ProTools\" it would otherwise return an empty string.
-            string gewaehlt = dialog.FolderName.TrimEnd(Path.DirectorySeparatorChar);
+            // name. For "D:\Tools\ProTools\" it would otherwise return an empty string. A drive
+            // root such as "D:\" keeps its separator, so the subfolder becomes "D:\ProTools".
+            string gewaehlt = Path.TrimEndingDirectorySeparator(dialog.FolderName);
             // Der Zielordner heißt ProTools – heißt der gewählte Ordner
             // anders, wird der Unterordner angehängt.
             if (!string.Equals(Path.GetFileName(gewaehlt), "ProTools", StringComparison.OrdinalIgnoreCase))
