@@ -88,16 +88,16 @@ namespace Zallavo.ProTools.Setup
         /// </summary>
         public static List<string> AlteBenutzerAddinsEntfernen(int jahr)
         {
-            List<string> keep = new List<string>();
+            List<string> beiseitegelegt = new List<string>();
             string ordner = Konstanten.AddinOrdnerBenutzer(jahr);
-            if (!Directory.Exists(ordner)) return keep;
+            if (!Directory.Exists(ordner)) return beiseitegelegt;
 
             string[] dateien;
             try { dateien = Directory.GetFiles(ordner, "*.addin"); }
             catch (Exception ex)
             {
                 Protokoll.Info($"Addins-Ordner '{ordner}' nicht lesbar: {ex.Message}");
-                return keep;
+                return beiseitegelegt;
             }
 
             foreach (string alt in dateien)
@@ -107,7 +107,7 @@ namespace Zallavo.ProTools.Setup
                 {
                     string ziel = alt + ".entfernt-" + DateTime.Now.ToString("yyyyMMddHHmmss");
                     File.Move(alt, ziel);
-                    keep.Add(alt);
+                    beiseitegelegt.Add(alt);
                     Protokoll.Info($"Alte Addin-Datei beiseitegelegt: {alt} " +
                                    $"-> {Path.GetFileName(ziel)}");
                 }
@@ -117,7 +117,7 @@ namespace Zallavo.ProTools.Setup
                                    $"entfernen: {ex.Message}");
                 }
             }
-            return keep;
+            return beiseitegelegt;
         }
 
         /// <summary>
@@ -176,13 +176,13 @@ namespace Zallavo.ProTools.Setup
         /// </summary>
         public static void VeralteteEntfernen(int jahr)
         {
-            string muster = Konstanten.AddinOrdnerAlleBenutzer(jahr);
+            string alleBenutzer = Konstanten.AddinOrdnerAlleBenutzer(jahr);
             string frueher = Konstanten.AddinOrdnerFrueher(jahr);
 
-            foreach (string ordner in new[] { muster, frueher })
+            foreach (string ordner in new[] { alleBenutzer, frueher })
             {
                 if (!Directory.Exists(ordner)) continue;
-                bool benutzer = !string.Equals(ordner, muster,
+                bool imFrueherenOrdner = !string.Equals(ordner, alleBenutzer,
                     StringComparison.OrdinalIgnoreCase);
                 try
                 {
@@ -191,7 +191,7 @@ namespace Zallavo.ProTools.Setup
                     {
                         // Im Ordner für alle Benutzer bleibt ZallaVo.ProTools.addin — die
                         // wird danach geschrieben.
-                        if (!benutzer && string.Equals(Path.GetFileName(f),
+                        if (!imFrueherenOrdner && string.Equals(Path.GetFileName(f),
                                 "ZallaVo.ProTools.addin",
                                 StringComparison.OrdinalIgnoreCase))
                             continue;

@@ -475,9 +475,9 @@ namespace Zallavo.ProTools.Setup
             }
 
             int gesperrteZusatz = 0;
-            foreach (ZusatzEintrag zz in _allesZusatz)
+            foreach (ZusatzEintrag z in _allesZusatz)
             {
-                if (zz.Gesperrt)
+                if (z.Gesperrt)
                 {
                     gesperrteZusatz++;
                 }
@@ -741,7 +741,7 @@ namespace Zallavo.ProTools.Setup
                         await ManifestHolen().ConfigureAwait(true);
                         return;
                     }
-                    if (!Seite1Geprueft())
+                    if (!SeitePfadGeprueft())
                     {
                         return;
                     }
@@ -765,7 +765,7 @@ namespace Zallavo.ProTools.Setup
         /// <summary>
         /// Prüft die Eingaben der Einstiegsseite, bevor es weitergeht.
         /// </summary>
-        private bool Seite1Geprueft()
+        private bool SeitePfadGeprueft()
         {
             if (string.IsNullOrWhiteSpace(ZielFeld.Text?.Trim()))
             {

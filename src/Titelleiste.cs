@@ -112,13 +112,13 @@ public static class Titelleiste
         {
             // Left, right and bottom share the left inset. For example, a resize border of 4 and a
             // frame of 8 give a margin of 12 on those sides.
-            double resizeBorderLink = SystemParameters.WindowResizeBorderThickness.Left;
-            double nonClientLink = SystemParameters.WindowNonClientFrameThickness.Left;
+            double resizeBorderLinks = SystemParameters.WindowResizeBorderThickness.Left;
+            double nonClientLinks = SystemParameters.WindowNonClientFrameThickness.Left;
             double resizeBorderOben = SystemParameters.WindowResizeBorderThickness.Top;
             double nonClientOben = SystemParameters.WindowNonClientFrameThickness.Top;
             double captionHoehe = SystemParameters.CaptionHeight;
 
-            double rand = resizeBorderLink + nonClientLink;
+            double rand = resizeBorderLinks + nonClientLinks;
             // Subtracting the caption height can go negative, and the Math.Max calls below clamp
             // every side to 0.
             double randOben = resizeBorderOben + nonClientOben - captionHoehe;
