@@ -62,8 +62,7 @@ namespace Zallavo.ProTools.Setup
         public async Task<VersionsManifest> ManifestHolen(string url, CancellationToken abbruch)
         {
             _melder?.Report(new Meldung("Verfügbare Module werden abgefragt …"));
-            var manifest = await Quelle.ManifestLaden(url, abbruch).ConfigureAwait(false);
-            Manifest = manifest;
+            Manifest = await Quelle.ManifestLaden(url, abbruch).ConfigureAwait(false);
             return Manifest;
         }
 
@@ -200,7 +199,7 @@ namespace Zallavo.ProTools.Setup
                         var paket = modul.PaketFuer(jahr);
                         if (paket == null)
                         {
-                            Protokoll.Info($"'{modul.Name}' hat kein Paket für " + $"Revit {jahr} – übersprungen.");
+                            Protokoll.Info($"'{modul.Name}' hat kein Paket für Revit {jahr} – übersprungen.");
                             continue;
                         }
 
@@ -219,7 +218,7 @@ namespace Zallavo.ProTools.Setup
                         catch (Exception ex)
                         {
                             Protokoll.Fehler(
-                                $"'{modul.Name}' für Revit {jahr} " + "fehlgeschlagen.", ex);
+                                $"'{modul.Name}' für Revit {jahr} fehlgeschlagen.", ex);
                             Gescheitert.Add($"{modul.Anzeige} für Revit {jahr}: {ex.Message}");
                         }
 
@@ -515,7 +514,7 @@ namespace Zallavo.ProTools.Setup
                     // "reboot started". 2 is accepted here but not for the runtimes. The -1 from a
                     // failed start is never accepted.
                     var erfolgreich = code is 0 or 2 or 3010 or 1641;
-                    Protokoll.Info($"{zusatz.Anzeige}: Exit-Code {code} " + $"({(erfolgreich ? "in Ordnung" : "Fehler")}).");
+                    Protokoll.Info($"{zusatz.Anzeige}: Exit-Code {code} ({(erfolgreich ? "in Ordnung" : "Fehler")}).");
 
                     if (!erfolgreich)
                     {

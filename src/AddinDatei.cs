@@ -27,7 +27,7 @@ namespace Zallavo.ProTools.Setup
 
             var a = loader.Addin;
             string ordner = Konstanten.AddinOrdnerAlleBenutzer(jahr);
-            System.IO.Directory.CreateDirectory(ordner);
+            Directory.CreateDirectory(ordner);
 
             // Der Name ist festgelegt, nicht veränderbar. Das FILE heißt anders als das Produkt.
             string datei = Path.Combine(ordner, "ZallaVo.ProTools.addin");
@@ -49,7 +49,7 @@ namespace Zallavo.ProTools.Setup
 
             XDocument doc = new XDocument(
                 new XDeclaration("1.0", "utf-8", null),
-                new XComment($" Geschrieben von {"ZallaVo ProTools"} Setup am {DateTime.Now:yyyy-MM-dd HH:mm}. " +
+                new XComment($" Geschrieben von ZallaVo ProTools Setup am {DateTime.Now:yyyy-MM-dd HH:mm}. " +
                              "Nicht von Hand ändern — die Datei wird bei jeder Installation neu erzeugt. "),
                 new XElement("RevitAddIns", root));
 
@@ -127,7 +127,7 @@ namespace Zallavo.ProTools.Setup
         /// </summary>
         private static bool IstVonZallavo(string datei)
         {
-            if (System.IO.Path.GetFileName(datei).StartsWith("ZallaVo.", StringComparison.OrdinalIgnoreCase))
+            if (Path.GetFileName(datei).StartsWith("ZallaVo.", StringComparison.OrdinalIgnoreCase))
                 return true;
 
             try

@@ -35,7 +35,6 @@ namespace Zallavo.ProTools.Setup
         /// </summary>
         public bool LizenzenBekannt { get; set; }
 
-        public bool Erfolg { get { return this.Status == AnmeldeStatus.Angemeldet; } }
-        public AnmeldeErgebnis() { }
+        public bool Erfolg { get { return Status == AnmeldeStatus.Angemeldet; } }
     }
 }

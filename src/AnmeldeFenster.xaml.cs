@@ -177,7 +177,7 @@ namespace Zallavo.ProTools.Setup
             }
         }
 
-        private async System.Threading.Tasks.Task Anmelden()
+        private async Task Anmelden()
         {
             Beschaeftigt(true, "Anmeldung läuft …");
 
@@ -217,7 +217,7 @@ namespace Zallavo.ProTools.Setup
             }
         }
 
-        private async System.Threading.Tasks.Task AnfrageSenden()
+        private async Task AnfrageSenden()
         {
             var anfrage = new LizenzAnfrage
             {

@@ -858,9 +858,8 @@ namespace Zallavo.ProTools.Setup
                 // The install runs off the UI thread. Its progress reports come back through the
                 // Progress object created in the constructor, so Melden only ever touches controls
                 // on the UI thread.
-                Ergebnis lauf = await Task.Run(() => _ablauf.Installieren(wahl, _abbruch.Token))
+                _ergebnis = await Task.Run(() => _ablauf.Installieren(wahl, _abbruch.Token))
                     .ConfigureAwait(true);
-                _ergebnis = lauf;
             }
             catch (OperationCanceledException)
             {

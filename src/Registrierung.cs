@@ -223,7 +223,7 @@ public sealed class RevitVersion
     /// <summary>Trifft nur dann nicht zu, wenn ein Mindeststand festgelegt ist und das
     /// gelesene Update darunter liegt.</summary>
     public bool StandAusreichend =>
-        !Konstanten.MindestUpdate.TryGetValue(Jahr, out var min) || Update is null ? true : Update >= min;
+        !Konstanten.MindestUpdate.TryGetValue(Jahr, out var min) || Update is null || Update >= min;
 
     public override string ToString() =>
         $"Revit {Jahr}{(string.IsNullOrEmpty(Ordner) ? "" : " (" + Ordner + ")")}";
